@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace NorroTix.DataStructures
+{
+    /// <summary>
+    /// Returns true when the loop should stop; SmartPooledFor stops queuing new partitions once any
+    /// call returns true.
+    /// </summary>
+    public delegate bool ExitEarly<T>(T item);
+    public delegate T Reducer<T>(T first, T second);
+
+    interface IFunctional<T>
+    {
+        void Map(Action<T> method);
+        T Reduce(Reducer<T> reducer);
+        void Filter(Predicate<T> conditional);
+    }
+
+    public class Sequence<T> : List<T>, IFunctional<T>
+    {
+        public Sequence() : base() { }
+        public Sequence(int cap) : base(cap) { }
+        public Sequence(IEnumerable<T> ienum) : base(ienum) { }
+
+        /// <summary>
+        /// Runs method once per element, split across two partitions with step 1; returns only
+        /// after every element has been visited.
+        /// </summary>
+        public void Map(Action<T> method)
+        {
+            Multi.For(0, this.Count, 1, i => method(this[i]), 2);
+        }
+
+        [Obsolete("Works...But is slower than regular method...TODO: Reimplement.")]
+        public T Reduce(Reducer<T> reducer)
+        {
+            if (this.Count == 0)
+                throw new Exception("Cannot reduce an empty Sequence.");
+
+            // A private sentinel marks "no result yet", so a null from the reducer cannot be
+            // confused with a real value.
+            object nullObj = new object();
+            object result = nullObj;
+            T current = default(T);
+
+            Multi.For(0, this.Count, (i) =>
+            {
+                T next = this[i];
+
+                object safeResult = reducer(current, next);
+
+                if (safeResult != null)
+                    Interlocked.Exchange<object>(ref result, safeResult);
+
+                if (result == nullObj)
+                    return;
+                else
+                    current = (T)result;
+            });
+
+            // If the reducer never returned a non-null value, default(T) is returned.
+            return nullObj == result ? default(T) : (T)result;
+        }
+
+        /// <summary>
+        /// Removes elements for which conditional is true, with RemoveAt taken under a lock on the
+        /// list.
+        /// </summary>
+        public void Filter(Predicate<T> conditional)
+        {
+            Multi.For(0, this.Count, i =>
+                {
+                    if (conditional(this[i]))
+                        lock (this)
+                            this.RemoveAt(i);
+                }
+            );
+        }
+    }
+}

@@ -1,0 +1,170 @@
+using System.Threading;
+using System;
+
+namespace NorroTix.Processing
+{
+    /// <summary>
+    /// Measures how many operations finish in a fixed number of milliseconds, sequentially, per
+    /// core or through the thread pool.
+    /// </summary>
+    public class Tuner
+    {
+        // Seq computes the throughput of a method that runs continuously
+        public static long ComputeSequentialThroughput(int milliseconds)
+        {
+            var keepProcessing = true;
+            // One-shot timer: due after milliseconds, period -1 so it fires once and clears the
+            // flag that ends the loop.
+            var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
+
+            // Fixed seed so every run does the same arithmetic work.
+            var random = new Random(36);
+            // The count starts at 1, so the result is one higher than the iterations done.
+            var operations = 1L;
+
+            while (keepProcessing)
+            {
+                ++operations;
+                var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
+            }
+            timer.Dispose();
+            return operations;
+        }
+
+        // Par computes the throughput of n instances of the
+        // method continuously running
+        public static long ComputeMultiCoreThroughput(int milliseconds, int processorCount)
+        {
+            var keepProcessing = true;
+            var mre = new ManualResetEvent(false);
+            var timer = new Timer(a => { keepProcessing = false; mre.Set(); }, null, milliseconds, -1);
+
+            var random = new Random(36);
+            var operations = 1L;
+
+            // When all cores are requested, one fewer pool item is queued because the calling
+            // thread runs the last loop itself.
+            if (processorCount == Environment.ProcessorCount)
+                --processorCount;
+
+            for (var i = 0; i < processorCount; ++i)
+                ThreadPool.QueueUserWorkItem(a =>
+                    {
+                        while (keepProcessing)
+                        {
+                            var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
+                            Interlocked.Increment(ref operations);
+                        }
+                    });
+            while (keepProcessing)
+            {
+                var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
+                Interlocked.Increment(ref operations);
+            }
+            // Waits until the timer callback has signalled, so the count is read only after the
+            // measuring window has closed.
+            mre.WaitOne();
+
+            timer.Dispose();
+
+            return operations;
+        }
+
+        // Pool computes the number of times it can run through a method paraleled
+        // using the thread pool
+        public static long ComputeMultiPooledThroughput(int milliseconds)
+        {
+            var keepProcessing = true;
+            var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
+
+            var random = new Random(36);
+            var operations = 1L;
+
+            // Queues a fresh pool item on every pass until the timer fires; items still queued can
+            // keep raising the count after it is returned.
+            while (keepProcessing)
+                ThreadPool.QueueUserWorkItem(a =>
+                    {
+                        var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
+                        Interlocked.Increment(ref operations);
+                    });
+            timer.Dispose();
+            return operations;
+        }
+
+
+        // Seq computes the throughput of a method that runs continuously
+        public static long ComputeSequentialThroughput(ThreadStart method, int milliseconds)
+        {
+            var keepProcessing = true;
+            var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
+
+            var operations = 1L;
+
+            while (keepProcessing)
+            {
+                ++operations;
+                method();
+            }
+
+            timer.Dispose();
+            return operations;
+        }
+
+        // Par computes the throughput of n instances of the
+        // method continuously running
+        public static long ComputeMultiCoreThroughput(ThreadStart method, int milliseconds, int processorCount)
+        {
+            var keepProcessing = true;
+            var mre = new ManualResetEvent(false);
+            var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
+
+            var operations = 1L;
+
+            // The calling thread takes one core's share, as in the overload without a method.
+            if (processorCount == Environment.ProcessorCount)
+                --processorCount;
+
+            for (var i = 0; i < processorCount; ++i)
+                ThreadPool.QueueUserWorkItem(a =>
+                    {
+                        while (keepProcessing)
+                        {
+                            method();
+                            Interlocked.Increment(ref operations);
+                        }
+                    });
+            while (keepProcessing)
+            {
+                method();
+                Interlocked.Increment(ref operations);
+            }
+            timer.Dispose();
+            return operations;
+        }
+
+        // Pool computes the number of times it can run through a method paraleled
+        // using the thread pool
+        public static long ComputeMultiPooledThroughput(ThreadStart method, int milliseconds)
+        {
+            var keepProcessing = true;
+            var mre = new ManualResetEvent(false);
+            var timer = new Timer(a => { keepProcessing = false; mre.Set(); }, null, milliseconds, -1);
+
+            var operations = 1L;
+
+            // Polls the event with a 1 ms timeout between queuings, so each pass both checks for
+            // the deadline and enqueues another call.
+            while (!mre.WaitOne(1, false))
+                ThreadPool.QueueUserWorkItem(a =>
+                    {
+                        method();
+                        Interlocked.Increment(ref operations);
+                    });
+            timer.Dispose();
+            // The event is already set when the loop exits, so this returns at once.
+            mre.WaitOne();
+            return operations;
+        }
+    }
+}

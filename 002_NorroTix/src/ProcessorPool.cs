@@ -1,0 +1,173 @@
+using System;
+using System.Threading;
+
+namespace NorroTix
+{
+    /// <summary>
+    /// Owns one background worker thread that runs every queued thunk and then clears the list.
+    /// </summary>
+    public class Core
+    {
+        private AutoResetEvent Start = new AutoResetEvent(false);
+        private AutoResetEvent Finish = new AutoResetEvent(false);
+
+        public ThunkList Thunks;
+
+        Thread worker;
+        bool stop;
+
+        public Core()
+        {
+            this.Thunks = new ThunkList();
+            this.Start = new AutoResetEvent(false);
+            this.Finish = new AutoResetEvent(false);
+
+            worker = new Thread(new ThreadStart(this.Work));
+            worker.Priority = ThreadPriority.AboveNormal;
+            worker.IsBackground = true;
+            worker.Start();
+        }
+
+        public void BeginProcessing()
+        {
+            Start.Set();
+        }
+
+        public void FinishProcessing()
+        {
+            Start.Set();
+            Finish.WaitOne();
+        }
+
+        public ThreadPriority Priority
+        {
+            get { return worker.Priority; }
+            set { worker.Priority = value; }
+        }
+
+        void Work()
+        {
+            while (!stop)
+            {
+                // Waits at most 1 ms, so the worker also drains thunks that were queued without a
+                // Start signal.
+                Start.WaitOne(1, false);
+                // Queuers take the same lock with Monitor.TryEnter, so a core busy running its
+                // list is skipped by them.
+                lock (Thunks)
+                {
+                    foreach (var thunk in Thunks)
+                    {
+                        thunk.Method(thunk.Parameter);
+                    }
+                    Thunks.Clear();
+                }
+                // Set after every pass, so FinishProcessing can return once a pass following its
+                // Start signal has completed.
+                Finish.Set();
+            }
+        }
+
+        ~Core()
+        {
+            stop = true;
+            FinishProcessing();
+        }
+    }
+
+    /// <summary>
+    /// Fixed set of Core workers, one per logical processor, fed round-robin by a running count of
+    /// queued thunks.
+    /// </summary>
+    public class ProcessorPool
+    {
+        protected long Thunks;
+
+        Core[] Cores;
+
+        static bool initialized;
+        static ProcessorPool currentProcPool;
+
+        /// <summary>
+        /// Created on first access; the initialized flag is read and written without a lock.
+        /// </summary>
+        public static ProcessorPool Current
+        {
+            get
+            {
+                if (!initialized)
+                {
+                    currentProcPool = new ProcessorPool();
+                    initialized = true;
+                }
+
+                return currentProcPool;
+            }
+        }
+
+        protected int CoreCount = 1;
+        public int WaitForNumThunks = 50;
+
+        public ProcessorPool()
+        {
+            CoreCount = Environment.ProcessorCount;
+            Cores = new Core[CoreCount];
+            // Creates one Core, and so one started thread, per logical processor.
+            for (var i = 0; i < CoreCount; Interlocked.Add(ref i, 1))
+                Cores[i] = new Core();
+        }
+
+        public void QueueWorkItem(ThunkMethod<object> method, object param)
+        {
+            var _this = this;
+            // Picks a core as the count of queued thunks modulo the core count, spreading items
+            // round-robin.
+            var i = (int)Math.Floor((double)_this.Thunks % _this.CoreCount);
+            var ct = _this.Cores[i];
+
+            // If that core's list is locked, tries the next cores in turn until one's lock can be
+            // taken.
+            while (!Monitor.TryEnter(ct.Thunks))
+                ct = _this.Cores[i++ % _this.CoreCount];
+
+            ct.Thunks.Add(new Thunk<object>(method, param));
+            Monitor.Exit(ct.Thunks);
+
+            _this.Thunks++;
+        }
+
+        public static void QueueUserWorkItem(ThunkMethod<object> method, object param)
+        {
+            var _this = Current;
+            var i = (int)Math.Floor((double)_this.Thunks % _this.CoreCount);
+            var ct = _this.Cores[i];
+
+            while (!Monitor.TryEnter(ct.Thunks))
+                ct = _this.Cores[i++ % _this.CoreCount];
+
+            ct.Thunks.Add(new Thunk<object>(method, param));
+            Monitor.Exit(ct.Thunks);
+
+            _this.Thunks++;
+        }
+
+        public static void Start()
+        {
+            foreach (var ct in Current.Cores)
+                ct.BeginProcessing();
+        }
+
+        /// <summary>
+        /// Signals every core first, then waits on each one, so the cores finish their passes side
+        /// by side instead of one after another.
+        /// </summary>
+        public static void Finish()
+        {
+            foreach (var ct in Current.Cores)
+                ct.BeginProcessing();
+
+            foreach (var ct in Current.Cores)
+                ct.FinishProcessing();
+        }
+    }
+}
