@@ -49,15 +49,20 @@ namespace NorroTix.DataStructures
             {
                 T next = this[i];
 
-                object safeResult = reducer(current, next);
+                // Reading current, reducing and writing the result are one step, so no partition
+                // loses another's work.
+                lock (nullObj)
+                {
+                    object safeResult = reducer(current, next);
 
-                if (safeResult != null)
-                    Interlocked.Exchange<object>(ref result, safeResult);
+                    if (safeResult != null)
+                        Interlocked.Exchange<object>(ref result, safeResult);
 
-                if (result == nullObj)
-                    return;
-                else
-                    current = (T)result;
+                    if (result == nullObj)
+                        return;
+                    else
+                        current = (T)result;
+                }
             });
 
             // If the reducer never returned a non-null value, default(T) is returned.
@@ -65,18 +70,17 @@ namespace NorroTix.DataStructures
         }
 
         /// <summary>
-        /// Removes elements for which conditional is true, with RemoveAt taken under a lock on the
-        /// list.
+        /// Removes elements for which conditional is true: the condition is asked in parallel, then
+        /// the picked elements are removed from the end down, so the others keep their order.
         /// </summary>
         public void Filter(Predicate<T> conditional)
         {
-            Multi.For(0, this.Count, i =>
-                {
-                    if (conditional(this[i]))
-                        lock (this)
-                            this.RemoveAt(i);
-                }
-            );
+            var remove = new bool[this.Count];
+            Multi.For(0, this.Count, i => remove[i] = conditional(this[i]));
+
+            for (var i = remove.Length - 1; i >= 0; --i)
+                if (remove[i])
+                    this.RemoveAt(i);
         }
     }
 }
