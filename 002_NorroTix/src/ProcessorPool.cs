@@ -35,6 +35,9 @@ namespace NorroTix
 
         public void FinishProcessing()
         {
+            // A signal left from an earlier pass is cleared first, so only a pass that ends after
+            // this call, and so holds everything queued before it, can release the wait.
+            Finish.Reset();
             Start.Set();
             Finish.WaitOne();
         }
@@ -61,10 +64,10 @@ namespace NorroTix
                         thunk.Method(thunk.Parameter);
                     }
                     Thunks.Clear();
+                    // Set inside the lock after every pass, so a pass that ran before work was
+                    // queued cannot release FinishProcessing after it.
+                    Finish.Set();
                 }
-                // Set after every pass, so FinishProcessing can return once a pass following its
-                // Start signal has completed.
-                Finish.Set();
             }
         }
 
