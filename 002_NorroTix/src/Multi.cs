@@ -56,8 +56,8 @@ namespace NorroTix
 
             step = Math.Abs(step);
 
-            // Integer division drops a partial last step, so b itself is never visited.
-            var ops = Math.Abs(b - a) / step;
+            // Rounded up, so a partial last step still visits the last value before b.
+            var ops = (Math.Abs(b - a) + step - 1) / step;
 
             var ACount = ops;
             if (ops == 0)
@@ -124,7 +124,7 @@ namespace NorroTix
             step = Math.Abs(step);
 
             // ops denotes the after-the-fact number of operations left to perform
-            var ops = Math.Abs(b - a) / step;
+            var ops = (Math.Abs(b - a) + step - 1) / step;
 
             if (ops == 0)
                 return;
@@ -188,7 +188,7 @@ namespace NorroTix
             step = Math.Abs(step);
 
             // ops denotes the after-the-fact number of operations left to perform
-            var ops = Math.Abs(b - a) / step;
+            var ops = (Math.Abs(b - a) + step - 1) / step;
 
             if (ops == 0)
                 return;
@@ -258,7 +258,7 @@ namespace NorroTix
 
             step = Math.Abs(step);
 
-            var ops = Math.Abs(b - a) / step;
+            var ops = (Math.Abs(b - a) + step - 1) / step;
 
             var ACount = ops;
             if (ops == 0)
