@@ -212,10 +212,13 @@ namespace NorroTix
 
                                                      for (var i = 0; i < partitionSize; ++i)
                                                      {
+                                                         // The partition stops at its first true
+                                                         // answer, as the caller's remainder loop does.
                                                          if (exitEarly(newStart + (sign*i*step)))
                                                          {
                                                              partitionedWork.Set();
                                                              exitedEarly = true;
+                                                             return;
                                                          }
 
                                                          Interlocked.Decrement(ref ops);
