@@ -88,6 +88,7 @@ namespace Tests
             ThreadPool.SetMinThreads(8, 8);
             for (var run = 0; run < 20; ++run)
                 Assert.Equal(50005000, sequence.Reduce((a, b) => a + b));
+            Assert.Equal(24, new Sequence<int>(new[] { 2, 3, 4 }).Reduce((a, b) => a * b));
 
             var filtered = new Sequence<int>(Enumerable.Range(1, 1000));
             filtered.Filter(x => x % 2 == 0);

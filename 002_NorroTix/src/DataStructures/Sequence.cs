@@ -53,7 +53,8 @@ namespace NorroTix.DataStructures
                 // loses another's work.
                 lock (nullObj)
                 {
-                    object safeResult = reducer(current, next);
+                    // The first element seeds the result, so default(T) never enters a reduction.
+                    object safeResult = result == nullObj ? next : reducer(current, next);
 
                     if (safeResult != null)
                         Interlocked.Exchange<object>(ref result, safeResult);
@@ -65,7 +66,7 @@ namespace NorroTix.DataStructures
                 }
             });
 
-            // If the reducer never returned a non-null value, default(T) is returned.
+            // If no element and no reduction was non-null, default(T) is returned.
             return nullObj == result ? default(T) : (T)result;
         }
 
