@@ -50,10 +50,12 @@ namespace Tests
         [Fact]
         public void ExitEarlyReleasesTheCallerAndStopsEveryPartition()
         {
+            // The tenth call answers true; the partitions run side by side, and both stop soon after.
+            ThreadPool.SetMinThreads(8, 8);
             var asked = 0;
-            Multi.SmartPooledFor(0, 100, 1, i => { Interlocked.Increment(ref asked); Thread.Sleep(1); return true; }, 2);
+            Multi.SmartPooledFor(0, 100, 1, i => { var n = Interlocked.Increment(ref asked); Thread.Sleep(1); return n == 10; }, 2);
             Thread.Sleep(200);
-            Assert.InRange(asked, 1, 2);
+            Assert.InRange(asked, 10, 30);
         }
 
         [Fact]

@@ -210,10 +210,10 @@ namespace NorroTix
                                                      var nextProcessor = (int)partNumObj;
                                                      var newStart = a + (sign*nextProcessor*partitionSize*step);
 
-                                                     for (var i = 0; i < partitionSize; ++i)
+                                                     // A partition stops at its own first true answer,
+                                                     // or at the next index once another call gave one.
+                                                     for (var i = 0; i < partitionSize && !exitedEarly; ++i)
                                                      {
-                                                         // The partition stops at its first true
-                                                         // answer, as the caller's remainder loop does.
                                                          if (exitEarly(newStart + (sign*i*step)))
                                                          {
                                                              partitionedWork.Set();
@@ -229,9 +229,10 @@ namespace NorroTix
             }
 
             var newEnd = a + sign*numPartitions*partitionSize*step;
-            for (var i = leftOut; i > 0; --i)
+            for (var i = leftOut; i > 0 && !exitedEarly; --i)
             {
-                // The remainder loop on the caller stops at its first true answer.
+                // The remainder loop on the caller stops at its first true answer, or at one that a
+                // partition gave.
                 if (exitEarly(newEnd))
                 {
                     exitedEarly = true;
