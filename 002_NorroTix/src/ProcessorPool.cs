@@ -90,19 +90,21 @@ namespace NorroTix
 
         static bool initialized;
         static ProcessorPool currentProcPool;
+        static readonly object initLock = new object();
 
         /// <summary>
-        /// Created on first access; the initialized flag is read and written without a lock.
+        /// Created on first access, under a lock, so that callers racing to it share one pool.
         /// </summary>
         public static ProcessorPool Current
         {
             get
             {
-                if (!initialized)
-                {
-                    currentProcPool = new ProcessorPool();
-                    initialized = true;
-                }
+                lock (initLock)
+                    if (!initialized)
+                    {
+                        currentProcPool = new ProcessorPool();
+                        initialized = true;
+                    }
 
                 return currentProcPool;
             }
