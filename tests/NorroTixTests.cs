@@ -106,7 +106,20 @@ namespace Tests
             Assert.True(Tuner.ComputeMultiCoreThroughput(50, Environment.ProcessorCount) > 1);
             Assert.True(Tuner.ComputeMultiCoreThroughput(method, 50, 1) > 1);
             Assert.True(Tuner.ComputeMultiPooledThroughput(method, 50) > 1);
-            Assert.True(Tuner.ComputeMultiPooledThroughput(10) > 1);
+            // The pooled measure has made and counted every call it queued when it returns.
+            var calls = 0;
+            var pooled = Tuner.ComputeMultiPooledThroughput(() => { Thread.Sleep(20); Interlocked.Increment(ref calls); }, 50);
+            Thread.Sleep(200);
+            Assert.Equal(calls + 1, pooled);
+            // The pooled measure keeps its queue short, and all of its items have run when it returns.
+            var most = 0L;
+            var measuring = true;
+            var sampler = new Thread(() => { while (measuring) most = Math.Max(most, ThreadPool.PendingWorkItemCount); });
+            sampler.Start();
+            Assert.True(Tuner.ComputeMultiPooledThroughput(100) > 1);
+            measuring = false;
+            sampler.Join();
+            Assert.InRange(Math.Max(most, ThreadPool.PendingWorkItemCount), 0, 100);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace NorroTix.Processing
         public static long ComputeMultiCoreThroughput(int milliseconds, int processorCount)
         {
             var keepProcessing = true;
-            var mre = new ManualResetEvent(false);
+            using var mre = new ManualResetEvent(false);
             var timer = new Timer(a => { keepProcessing = false; mre.Set(); }, null, milliseconds, -1);
 
             var random = new Random(36);
@@ -50,6 +50,8 @@ namespace NorroTix.Processing
             for (var i = 0; i < processorCount; ++i)
                 ThreadPool.QueueUserWorkItem(a =>
                     {
+                        // Random is not safe to share between threads, so each loop has its own.
+                        var random = new Random(36);
                         while (keepProcessing)
                         {
                             var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
@@ -77,18 +79,27 @@ namespace NorroTix.Processing
             var keepProcessing = true;
             var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
 
-            var random = new Random(36);
+            // Shared by the pool items, so the thread-safe instance.
+            var random = Random.Shared;
             var operations = 1L;
+            var queued = 1L;
 
-            // Queues a fresh pool item on every pass until the timer fires; items still queued can
-            // keep raising the count after it is returned.
+            // Queues a fresh pool item whenever fewer than eight per processor wait or run, else lets
+            // them run, until the timer fires; then waits for the last ones, so all are counted.
             while (keepProcessing)
-                ThreadPool.QueueUserWorkItem(a =>
-                    {
-                        var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
-                        Interlocked.Increment(ref operations);
-                    });
+                if (queued - Interlocked.Read(ref operations) < 8 * Environment.ProcessorCount)
+                {
+                    ++queued;
+                    ThreadPool.QueueUserWorkItem(a =>
+                        {
+                            var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
+                            Interlocked.Increment(ref operations);
+                        });
+                }
+                else
+                    Thread.Yield();
             timer.Dispose();
+            SpinWait.SpinUntil(() => Interlocked.Read(ref operations) == queued);
             return operations;
         }
 
@@ -116,7 +127,7 @@ namespace NorroTix.Processing
         public static long ComputeMultiCoreThroughput(ThreadStart method, int milliseconds, int processorCount)
         {
             var keepProcessing = true;
-            var mre = new ManualResetEvent(false);
+            using var mre = new ManualResetEvent(false);
             var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
 
             var operations = 1L;
@@ -148,22 +159,31 @@ namespace NorroTix.Processing
         public static long ComputeMultiPooledThroughput(ThreadStart method, int milliseconds)
         {
             var keepProcessing = true;
-            var mre = new ManualResetEvent(false);
+            using var mre = new ManualResetEvent(false);
             var timer = new Timer(a => { keepProcessing = false; mre.Set(); }, null, milliseconds, -1);
 
             var operations = 1L;
+            var queued = 1L;
 
-            // Polls the event with a 1 ms timeout between queuings, so each pass both checks for
-            // the deadline and enqueues another call.
-            while (!mre.WaitOne(1, false))
-                ThreadPool.QueueUserWorkItem(a =>
-                    {
-                        method();
-                        Interlocked.Increment(ref operations);
-                    });
+            // Checks the event for the deadline without waiting, and queues another call whenever
+            // fewer than eight per processor wait or run, else lets them run.
+            while (!mre.WaitOne(0, false))
+                if (queued - Interlocked.Read(ref operations) < 8 * Environment.ProcessorCount)
+                {
+                    ++queued;
+                    ThreadPool.QueueUserWorkItem(a =>
+                        {
+                            method();
+                            Interlocked.Increment(ref operations);
+                        });
+                }
+                else
+                    Thread.Yield();
             timer.Dispose();
             // The event is already set when the loop exits, so this returns at once.
             mre.WaitOne();
+            // Waits for the calls still queued, so every queued call is counted.
+            SpinWait.SpinUntil(() => Interlocked.Read(ref operations) == queued);
             return operations;
         }
     }
