@@ -165,9 +165,9 @@ namespace NorroTix.Processing
             var operations = 1L;
             var queued = 1L;
 
-            // Checks the event for the deadline without waiting, and queues another call whenever
-            // fewer than eight per processor wait or run, else lets them run.
-            while (!mre.WaitOne(0, false))
+            // Queues another call whenever fewer than eight per processor wait or run, else lets
+            // them run, until the timer fires.
+            while (keepProcessing)
                 if (queued - Interlocked.Read(ref operations) < 8 * Environment.ProcessorCount)
                 {
                     ++queued;
@@ -180,7 +180,7 @@ namespace NorroTix.Processing
                 else
                     Thread.Yield();
             timer.Dispose();
-            // The event is already set when the loop exits, so this returns at once.
+            // The timer clears the flag just before it sets the event, so this returns at once.
             mre.WaitOne();
             // Waits for the calls still queued, so every queued call is counted.
             SpinWait.SpinUntil(() => Interlocked.Read(ref operations) == queued);
