@@ -118,7 +118,7 @@ namespace NorroTix
             CoreCount = Environment.ProcessorCount;
             Cores = new Core[CoreCount];
             // Creates one Core, and so one started thread, per logical processor.
-            for (var i = 0; i < CoreCount; Interlocked.Add(ref i, 1))
+            for (var i = 0; i < CoreCount; ++i)
                 Cores[i] = new Core();
         }
 
