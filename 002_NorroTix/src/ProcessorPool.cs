@@ -124,36 +124,35 @@ namespace NorroTix
 
         public void QueueWorkItem(ThunkMethod<object> method, object param)
         {
-            var _this = this;
             // Picks a core as the count of queued thunks modulo the core count, spreading items
             // round-robin.
-            var i = (int)Math.Floor((double)_this.Thunks % _this.CoreCount);
-            var ct = _this.Cores[i];
+            var i = (int)(Thunks % CoreCount);
+            var ct = Cores[i];
 
             // If that core's list is locked, tries the next cores in turn until one's lock can be
             // taken.
             while (!Monitor.TryEnter(ct.Thunks))
-                ct = _this.Cores[i++ % _this.CoreCount];
+                ct = Cores[i++ % CoreCount];
 
             ct.Thunks.Add(new Thunk<object>(method, param));
             Monitor.Exit(ct.Thunks);
 
-            _this.Thunks++;
+            Thunks++;
         }
 
         public static void QueueUserWorkItem(ThunkMethod<object> method, object param)
         {
-            var _this = Current;
-            var i = (int)Math.Floor((double)_this.Thunks % _this.CoreCount);
-            var ct = _this.Cores[i];
+            var pool = Current;
+            var i = (int)(pool.Thunks % pool.CoreCount);
+            var ct = pool.Cores[i];
 
             while (!Monitor.TryEnter(ct.Thunks))
-                ct = _this.Cores[i++ % _this.CoreCount];
+                ct = pool.Cores[i++ % pool.CoreCount];
 
             ct.Thunks.Add(new Thunk<object>(method, param));
             Monitor.Exit(ct.Thunks);
 
-            _this.Thunks++;
+            pool.Thunks++;
         }
 
         public static void Start()
