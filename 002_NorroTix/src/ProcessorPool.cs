@@ -19,8 +19,6 @@ namespace NorroTix
         public Core()
         {
             this.Thunks = new ThunkList();
-            this.Start = new AutoResetEvent(false);
-            this.Finish = new AutoResetEvent(false);
 
             worker = new Thread(new ThreadStart(this.Work));
             worker.Priority = ThreadPriority.AboveNormal;
