@@ -59,14 +59,14 @@ namespace NorroTix
             // Rounded up, so a partial last step still visits the last value before b.
             var ops = (Math.Abs(b - a) + step - 1) / step;
 
-            var ACount = ops;
+            var count = ops;
             if (ops == 0)
                 return;
 
             var trueStep = step * sign;
 
-            var noparams = new AutoResetEvent(false);
-            for (var i = 0; i < ACount; ++i)
+            var allDone = new AutoResetEvent(false);
+            for (var i = 0; i < count; ++i)
             {
                 ThreadPool.QueueUserWorkItem(param =>
                 {
@@ -77,12 +77,12 @@ namespace NorroTix
 
                     Interlocked.Decrement(ref ops);
                     if (ops == 0)
-                        noparams.Set();
+                        allDone.Set();
                 }, i);
             }
             // The event is set only by the item that brings ops to zero; a zero count returned
             // before this point.
-            noparams.WaitOne();
+            allDone.WaitOne();
         }
 
         // For(a, b, body)
@@ -137,10 +137,10 @@ namespace NorroTix
             {
                 ThreadPool.QueueUserWorkItem(partNumObj =>
                 {
-                    var nextProcessor = (int)partNumObj;
+                    var partition = (int)partNumObj;
                     // Block start: partition p covers iterations p*partitionSize up to
                     // (p+1)*partitionSize - 1.
-                    var newStart = a + (sign * nextProcessor * partitionSize * step);
+                    var newStart = a + (sign * partition * partitionSize * step);
 
                     for (var i = 0; i < partitionSize; ++i)
                     {
@@ -207,8 +207,8 @@ namespace NorroTix
                                                      if (exitedEarly)
                                                          return;
 
-                                                     var nextProcessor = (int)partNumObj;
-                                                     var newStart = a + (sign*nextProcessor*partitionSize*step);
+                                                     var partition = (int)partNumObj;
+                                                     var newStart = a + (sign*partition*partitionSize*step);
 
                                                      // A partition stops at its own first true answer,
                                                      // or at the next index once another call gave one.
@@ -264,14 +264,14 @@ namespace NorroTix
 
             var ops = (Math.Abs(b - a) + step - 1) / step;
 
-            var ACount = ops;
+            var count = ops;
             if (ops == 0)
                 return;
 
             var trueStep = step * sign;
 
-            var noparams = new AutoResetEvent(false);
-            for (var i = 0; i < ACount; ++i)
+            var allDone = new AutoResetEvent(false);
+            for (var i = 0; i < count; ++i)
             {
                 ThunkMethod<object> methodProxy = param =>
                     {
@@ -280,11 +280,11 @@ namespace NorroTix
 
                         Interlocked.Decrement(ref ops);
                         if (ops == 0)
-                            noparams.Set();
+                            allDone.Set();
                     };
                 ProcessorPool.QueueUserWorkItem(methodProxy, i);
             }
-            noparams.WaitOne();
+            allDone.WaitOne();
         }
 
         static public void ProcPooledForWithStride(int a, int b, Action<int> body, int numProcessors)
