@@ -127,7 +127,6 @@ namespace NorroTix.Processing
         public static long ComputeMultiCoreThroughput(ThreadStart method, int milliseconds, int processorCount)
         {
             var keepProcessing = true;
-            using var mre = new ManualResetEvent(false);
             var timer = new Timer(a => { keepProcessing = false; }, null, milliseconds, -1);
 
             var operations = 1L;
