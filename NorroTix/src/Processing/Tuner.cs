@@ -82,24 +82,13 @@ namespace NorroTix.Processing
             // Shared by the pool items, so the thread-safe instance.
             var random = Random.Shared;
             var operations = 1L;
-            var queued = 1L;
 
-            // Queues a fresh pool item whenever fewer than eight per processor wait or run, else lets
-            // them run, until the timer fires; then waits for the last ones, so all are counted.
-            while (keepProcessing)
-                if (queued - Interlocked.Read(ref operations) < 8 * Environment.ProcessorCount)
+            QueueBounded(() => keepProcessing, a =>
                 {
-                    ++queued;
-                    ThreadPool.QueueUserWorkItem(a =>
-                        {
-                            var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
-                            Interlocked.Increment(ref operations);
-                        });
-                }
-                else
-                    Thread.Yield();
+                    var r = (1 + random.NextDouble()) / (1 + random.NextDouble());
+                    Interlocked.Increment(ref operations);
+                }, ref operations);
             timer.Dispose();
-            SpinWait.SpinUntil(() => Interlocked.Read(ref operations) == queued);
             return operations;
         }
 
@@ -162,28 +151,36 @@ namespace NorroTix.Processing
             var timer = new Timer(a => { keepProcessing = false; mre.Set(); }, null, milliseconds, -1);
 
             var operations = 1L;
-            var queued = 1L;
 
-            // Queues another call whenever fewer than eight per processor wait or run, else lets
-            // them run, until the timer fires.
-            while (keepProcessing)
-                if (queued - Interlocked.Read(ref operations) < 8 * Environment.ProcessorCount)
+            QueueBounded(() => keepProcessing, a =>
                 {
-                    ++queued;
-                    ThreadPool.QueueUserWorkItem(a =>
-                        {
-                            method();
-                            Interlocked.Increment(ref operations);
-                        });
-                }
-                else
-                    Thread.Yield();
+                    method();
+                    Interlocked.Increment(ref operations);
+                }, ref operations);
             timer.Dispose();
             // The timer clears the flag just before it sets the event, so this returns at once.
             mre.WaitOne();
-            // Waits for the calls still queued, so every queued call is counted.
-            SpinWait.SpinUntil(() => Interlocked.Read(ref operations) == queued);
             return operations;
+        }
+
+        // Queues item whenever fewer than eight per processor wait or run, else lets them run, while
+        // keepProcessing holds; then waits for the last ones, so every queued item has counted itself
+        // in operations, which starts at 1 as in the measures.
+        private static void QueueBounded(Func<bool> keepProcessing, WaitCallback item, ref long operations)
+        {
+            var queued = 1L;
+            while (keepProcessing())
+                if (queued - Interlocked.Read(ref operations) < 8 * Environment.ProcessorCount)
+                {
+                    ++queued;
+                    ThreadPool.QueueUserWorkItem(item);
+                }
+                else
+                    Thread.Yield();
+
+            var spin = new SpinWait();
+            while (Interlocked.Read(ref operations) != queued)
+                spin.SpinOnce();
         }
     }
 }
